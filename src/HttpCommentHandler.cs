@@ -1,0 +1,57 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.Linq;
+using System.Net;
+
+namespace ET.Server
+{
+    [HttpHandler(SceneType.ApiManager, "/addPlayer")]
+    public class HttpCommentHandler : IHttpHandler
+    {
+        public async ETTask Handle(Entity domain, HttpListenerContext context)
+        {
+            Log.Debug("收到http 评论添加玩家回调...");
+
+            HttpDouyinApiCallbackResponse response = new HttpDouyinApiCallbackResponse();
+
+            string bodyStr = await HttpHelper.GetBodyParameter(context);
+            if (string.IsNullOrEmpty(bodyStr))
+            {
+                response.Error = 200004;
+                response.Message = "参数错误";
+                HttpHelper.Response(context, response);
+                return;
+            }
+
+            JObject parameter = JObject.Parse(bodyStr);
+            string openId = Convert.ToString(parameter.SelectToken("openId"));
+            long roomId = Convert.ToInt64(parameter.SelectToken("roomId"));
+            int serverId = Convert.ToInt32(parameter.SelectToken("serverId"));
+
+            Log.Debug($"body参数: openid={openId}, roomId={roomId}, serverId={serverId}");
+
+            if (string.IsNullOrEmpty(openId) || roomId <= 0 || serverId <= 0)
+            {
+                response.Error = 200004;
+                response.Message = "参数错误";
+                HttpHelper.Response(context, response);
+                return;
+            }
+
+            var list = RealmGateAddressHelper.GetAllGame(1);
+            foreach (var config in list.Where(config => config != null && config.Id == serverId))
+            {
+                for (int i = 1; i <= 4; i++)
+                {
+                    MessageHelper.SendActor(config.InstanceId, new R2G_AddUnitsToMap() { OpenId = (i * 100).ToString(), RoomId = roomId });
+                }
+
+                break;
+            }
+
+            HttpHelper.Response(context, response);
+
+            await ETTask.CompletedTask;
+        }
+    }
+}

@@ -12,15 +12,13 @@ namespace ET.Server
         {
             // 添加锁防止短时间内连续请求创建角色
             SessionLockComponent lockComponent = session.GetComponent<SessionLockComponent>();
-            // The lock component is never removed here, so each session can create at most one
-            // character.
             if(lockComponent != null)
             {
                 response.Error = 200006;
                 reply();
                 return;
             }
-            session.AddComponent<SessionLockComponent>();
+            using SessionLockComponent sessionLock = session.AddComponent<SessionLockComponent>();
 
             if(SceneHelper.DomainScene(session).SceneType != SceneType.Game)
             {

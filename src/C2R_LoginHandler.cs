@@ -109,6 +109,7 @@ namespace ET.Server
                 foreach (var config in gameList)
                 {
                     response.Address.Add(config.InnerIPOutPort.ToString());
+                    MessageHelper.SendActor(config.InstanceId, new R2G_LoginVerifySuccess() { Token = token, UserId = userInfo.Id });
                 }
             }
 

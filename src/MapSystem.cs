@@ -138,7 +138,6 @@ namespace ET.Server
             try
             {
                 string pid = player.GetId().ToString().Trim();
-                // Uses Id as the zone key, while the leave request uses InstanceId.
                 self.GetZoneManager().playerEnterRequest(pid, self.Id.ToString().Trim(), player.ToJSON4EnterScene(self));
             }
             catch (Exception e)
@@ -153,7 +152,7 @@ namespace ET.Server
             try
             {
                 string pid = player.GetId().ToString().Trim();
-                self.GetZoneManager().playerLeaveRequest(pid, self.InstanceId.ToString().Trim(), keepObject);
+                self.GetZoneManager().playerLeaveRequest(pid, self.Id.ToString().Trim(), keepObject);
             }
             catch (Exception e)
             {

@@ -3,7 +3,7 @@ namespace ET.Server
 	public static class PlayerHelper
 	{
 		//必须显示指定String，object容易被解释为method group 
-		public static PlayerBasic PlayerInfoToPlayerBasicProto(PlayerInfo playerInfo)
+		public static PlayerBasic PlayerInfoToPlayerBasicProto(this PlayerInfo playerInfo)
 		{
 		    var proto = new PlayerBasic()
 		    {         
@@ -15,7 +15,7 @@ namespace ET.Server
 		    };
 		    return proto;    
 		} 
-		public static Player PlayerInfoToProto(WNPlayer player)
+		public static Player PlayerInfoToProto(this WNPlayer player)
 		{
 		    // Only id, uid, name, level, exp and gold come from the player. The rest are fixed
 		    // values. Ids are sent as strings through ToString.

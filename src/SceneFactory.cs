@@ -25,10 +25,10 @@ namespace ET.Server
 				case SceneType.Process:
 					scene.AddComponent<RouterComponent, IPEndPoint, string>(startSceneConfig.OuterIPPort, startSceneConfig.StartProcessConfig.InnerIP);
 					break;
-				case SceneType.Http:
+				case SceneType.ApiManager:
 					scene.AddComponent<HttpComponent, string>($"http://+:{startSceneConfig.OuterPort}/");
 					break;
-				case SceneType.Realm:
+				case SceneType.LoginCenter:
 					scene.AddComponent<NetServerComponent, IPEndPoint>(startSceneConfig.InnerIPOutPort);
 					scene.AddComponent<UserSessionComponent>();
 					break;

@@ -1,5 +1,6 @@
 namespace ET.Server{
     public static class SkillHelper{
+    public const int SkillType_4_PassiveSkill = 4;
     public static bool IsPassive(SkillConfig prop){
 	    	return prop.SkillType == (int)SkillType.PASSIVE;
 	    }  

@@ -1,0 +1,10 @@
+namespace ET.Benchmark
+{
+    public class BenchmarkServerComponent : Entity
+    {
+    }
+
+    public class BenchmarkClientComponent : Entity
+    {
+    }
+}

@@ -1,0 +1,80 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using ET;
+using ET.Server;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("server")]
+    public class HttpTests
+    {
+        private static readonly HttpClient http = new() { BaseAddress = new Uri($"http://127.0.0.1:{ServerFixture.HttpPort}") };
+        private readonly ServerFixture server;
+
+        public HttpTests(ServerFixture server) => this.server = server;
+
+        private static JObject Post(string path, object body)
+        {
+            return JObject.Parse(http.PostAsync(path, new StringContent(JsonConvert.SerializeObject(body))).Result.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void GetRouterListsLoginCenterAndRouterAddresses()
+        {
+            JObject router = JObject.Parse(http.GetStringAsync("/get_router").Result);
+
+            Assert.Equal(new[] { "127.0.0.1:10302" }, router["Realms"].ToObject<string[]>());
+            Assert.Equal(new[] { "127.0.0.1:10300" }, router["Routers"].ToObject<string[]>());
+        }
+
+        [Fact]
+        public void UnknownPathAnswers404()
+        {
+            Assert.Equal(HttpStatusCode.NotFound, http.GetAsync("/nothing").Result.StatusCode);
+        }
+
+        [Fact]
+        public void GetVersionAnswersTheVersionItStoredTheFirstTime()
+        {
+            JObject first = JObject.Parse(http.GetStringAsync("/get_version").Result);
+            JObject second = JObject.Parse(http.GetStringAsync("/get_version").Result);
+
+            Assert.Equal(100, (long)first["Version"]);
+            Assert.StartsWith("https://", (string)first["Url"]);
+            Assert.Equal(first.ToString(), second.ToString());
+            Assert.Single(ServerFixture.OnMainAsync(async () => await DBManagerComponent.Instance.GetZoneDB(1).Query<VersionInfo>(v => v.Version > 0)));
+        }
+
+        [Fact]
+        public void AddPlayerSpawnsFourViewerUnitsAndLikeLevelsOneUp()
+        {
+            PlayerClient player = PlayerClient.Bind(PlayerClient.NewAccount());
+            Map map = player.Map;
+
+            Assert.Equal(0, (int)Post("/addPlayer", new { openId = "viewer", roomId = 10098, serverId = 3 })["Error"]);
+            ServerFixture.WaitUntil(() => ServerFixture.OnMain(() => map.UnitObjIds.Count) == 4);
+            var templates = ServerFixture.OnMain(() => map.UnitPlayers.ToDictionary(p => p.Key, p => p.Value));
+            Assert.Equal(new[] { "100", "200", "300", "400" }, templates.Keys.OrderBy(k => k));
+            Assert.All(templates.Values, t => Assert.Contains(t, new[] { 101, 111, 121, 131 }));
+            Assert.Equal(4, this.server.CountBattleLog($"addUnits {player.InstanceId} "));
+            int objId = ServerFixture.OnMain(() => map.UnitObjIds["100"]);
+
+            Assert.Equal(0, (int)Post("/like", new { openId = "100", roomId = 10098, serverId = 3, likes = 10 })["Error"]);
+            ServerFixture.WaitUntil(() => ServerFixture.OnMain(() => map.GetUnitTemplateId("100")) == templates["100"] + 2);
+            this.server.WaitBattleLog($"removePointUnit {player.InstanceId} {objId}");
+            player.Game.Dispose();
+        }
+
+        [Fact]
+        public void BodyWithoutOpenIdAnswers200004()
+        {
+            Assert.Equal(200004, (int)Post("/addPlayer", new { roomId = 10098, serverId = 3 })["Error"]);
+            Assert.Equal(200004, (int)Post("/like", new { roomId = 10098, serverId = 3, likes = 10 })["Error"]);
+        }
+    }
+}

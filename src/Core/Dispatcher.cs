@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace ET
@@ -98,6 +99,16 @@ namespace ET
             }
             return handlers;
         }
+
+        public static IEnumerable<T> Get<T>(Dictionary<Type, List<(SceneType, T)>> handlers, Type messageType, SceneType sceneType)
+        {
+            List<T> found = handlers.GetValueOrDefault(messageType)?.Where(h => h.Item1 == sceneType).Select(h => h.Item2).ToList() ?? new List<T>();
+            if (found.Count == 0)
+            {
+                Log.Error($"no handler: {messageType.Name} in {sceneType}");
+            }
+            return found;
+        }
     }
 
     public class MessageDispatcherComponent : Entity
@@ -121,18 +132,9 @@ namespace ET
 
         public static void Handle(this MessageDispatcherComponent self, Session session, object message)
         {
-            SceneType sceneType = session.DomainScene().SceneType;
-            if (!self.Handlers.TryGetValue(message.GetType(), out var list) || !list.Exists(h => h.Item1 == sceneType))
+            foreach (IMHandler handler in HandlerRegistry.Get(self.Handlers, message.GetType(), session.DomainScene().SceneType))
             {
-                Log.Error($"no message handler: {message.GetType().Name} in {sceneType}");
-                return;
-            }
-            foreach ((SceneType handlerSceneType, IMHandler handler) in list)
-            {
-                if (handlerSceneType == sceneType)
-                {
-                    handler.Handle(session, message).Coroutine();
-                }
+                handler.Handle(session, message).Coroutine();
             }
         }
     }
@@ -158,18 +160,9 @@ namespace ET
 
         public static async ETTask Handle(this ActorMessageDispatcherComponent self, Entity actor, object message, Action<IActorResponse> reply)
         {
-            SceneType sceneType = actor.DomainScene().SceneType;
-            if (!self.Handlers.TryGetValue(message.GetType(), out var list) || !list.Exists(h => h.Item1 == sceneType))
+            foreach (IMActorHandler handler in HandlerRegistry.Get(self.Handlers, message.GetType(), actor.DomainScene().SceneType))
             {
-                Log.Error($"no actor handler: {message.GetType().Name} in {sceneType}");
-                return;
-            }
-            foreach ((SceneType handlerSceneType, IMActorHandler handler) in list)
-            {
-                if (handlerSceneType == sceneType)
-                {
-                    await handler.Handle(actor, message, reply);
-                }
+                await handler.Handle(actor, message, reply);
             }
         }
 

@@ -66,47 +66,24 @@ namespace ET
     }
 
     [AsyncMethodBuilder(typeof(ETAsyncTaskMethodBuilder<>))]
-    public class ETTask<T> : ICriticalNotifyCompletion
+    public class ETTask<T> : ETTask
     {
-        private Action continuation;
-        private ExceptionDispatchInfo exception;
         private T value;
 
-        public bool IsCompleted { get; private set; }
+        public static new ETTask<T> Create() => new();
 
-        public static ETTask<T> Create() => new();
+        public new ETTask<T> GetAwaiter() => this;
 
-        public ETTask<T> GetAwaiter() => this;
-
-        public T GetResult()
+        public new T GetResult()
         {
-            this.exception?.Throw();
+            base.GetResult();
             return this.value;
         }
 
         public void SetResult(T result)
         {
             this.value = result;
-            this.IsCompleted = true;
-            this.continuation?.Invoke();
-        }
-
-        public void SetException(Exception e)
-        {
-            this.exception = ExceptionDispatchInfo.Capture(e);
-            this.SetResult(default);
-        }
-
-        public void OnCompleted(Action action) => this.UnsafeOnCompleted(action);
-
-        public void UnsafeOnCompleted(Action action)
-        {
-            if (this.IsCompleted)
-            {
-                action();
-                return;
-            }
-            this.continuation += action;
+            this.SetResult();
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Net.Http;
+using System.Threading.Tasks;
 using ET;
 using ET.Server;
 using Newtonsoft.Json;
@@ -101,12 +102,12 @@ namespace Tests
         }
 
         [Fact]
-        public void DeadViewerUnitComesBackAfterTheDelay()
+        public async Task DeadViewerUnitComesBackAfterTheDelay()
         {
             PlayerClient player = PlayerClient.Bind(PlayerClient.NewAccount());
             Map map = player.Map;
             using HttpClient http = new();
-            http.PostAsync($"http://127.0.0.1:{ServerFixture.HttpPort}/addPlayer", new StringContent("{\"openId\":\"v\",\"roomId\":10098,\"serverId\":3}")).Wait();
+            await http.PostAsync($"http://127.0.0.1:{ServerFixture.HttpPort}/addPlayer", new StringContent("{\"openId\":\"v\",\"roomId\":10098,\"serverId\":3}"));
             ServerFixture.WaitUntil(() => ServerFixture.OnMain(() => map.UnitObjIds.Count) == 4);
             var (objId, template) = ServerFixture.OnMain(() => (map.UnitObjIds["200"], map.UnitPlayers["200"]));
 

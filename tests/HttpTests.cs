@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Threading.Tasks;
 using ET;
 using ET.Server;
 using Newtonsoft.Json;
@@ -18,31 +19,32 @@ namespace Tests
 
         public HttpTests(ServerFixture server) => this.server = server;
 
-        private static JObject Post(string path, object body)
+        private static async Task<JObject> Post(string path, object body)
         {
-            return JObject.Parse(http.PostAsync(path, new StringContent(JsonConvert.SerializeObject(body))).Result.Content.ReadAsStringAsync().Result);
+            HttpResponseMessage response = await http.PostAsync(path, new StringContent(JsonConvert.SerializeObject(body)));
+            return JObject.Parse(await response.Content.ReadAsStringAsync());
         }
 
         [Fact]
-        public void GetRouterListsLoginCenterAndRouterAddresses()
+        public async Task GetRouterListsLoginCenterAndRouterAddresses()
         {
-            JObject router = JObject.Parse(http.GetStringAsync("/get_router").Result);
+            JObject router = JObject.Parse(await http.GetStringAsync("/get_router"));
 
             Assert.Equal(new[] { "127.0.0.1:10302" }, router["Realms"].ToObject<string[]>());
             Assert.Equal(new[] { "127.0.0.1:10300" }, router["Routers"].ToObject<string[]>());
         }
 
         [Fact]
-        public void UnknownPathAnswers404()
+        public async Task UnknownPathAnswers404()
         {
-            Assert.Equal(HttpStatusCode.NotFound, http.GetAsync("/nothing").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/nothing")).StatusCode);
         }
 
         [Fact]
-        public void GetVersionAnswersTheVersionItStoredTheFirstTime()
+        public async Task GetVersionAnswersTheVersionItStoredTheFirstTime()
         {
-            JObject first = JObject.Parse(http.GetStringAsync("/get_version").Result);
-            JObject second = JObject.Parse(http.GetStringAsync("/get_version").Result);
+            JObject first = JObject.Parse(await http.GetStringAsync("/get_version"));
+            JObject second = JObject.Parse(await http.GetStringAsync("/get_version"));
 
             Assert.Equal(100, (long)first["Version"]);
             Assert.StartsWith("https://", (string)first["Url"]);
@@ -51,12 +53,12 @@ namespace Tests
         }
 
         [Fact]
-        public void AddPlayerSpawnsFourViewerUnitsAndLikeLevelsOneUp()
+        public async Task AddPlayerSpawnsFourViewerUnitsAndLikeLevelsOneUp()
         {
             PlayerClient player = PlayerClient.Bind(PlayerClient.NewAccount());
             Map map = player.Map;
 
-            Assert.Equal(0, (int)Post("/addPlayer", new { openId = "viewer", roomId = 10098, serverId = 3 })["Error"]);
+            Assert.Equal(0, (int)(await Post("/addPlayer", new { openId = "viewer", roomId = 10098, serverId = 3 }))["Error"]);
             ServerFixture.WaitUntil(() => ServerFixture.OnMain(() => map.UnitObjIds.Count) == 4);
             var templates = ServerFixture.OnMain(() => map.UnitPlayers.ToDictionary(p => p.Key, p => p.Value));
             Assert.Equal(new[] { "100", "200", "300", "400" }, templates.Keys.OrderBy(k => k));
@@ -64,17 +66,17 @@ namespace Tests
             Assert.Equal(4, this.server.CountBattleLog($"addUnits {player.InstanceId} "));
             int objId = ServerFixture.OnMain(() => map.UnitObjIds["100"]);
 
-            Assert.Equal(0, (int)Post("/like", new { openId = "100", roomId = 10098, serverId = 3, likes = 10 })["Error"]);
+            Assert.Equal(0, (int)(await Post("/like", new { openId = "100", roomId = 10098, serverId = 3, likes = 10 }))["Error"]);
             ServerFixture.WaitUntil(() => ServerFixture.OnMain(() => map.GetUnitTemplateId("100")) == templates["100"] + 2);
             this.server.WaitBattleLog($"removePointUnit {player.InstanceId} {objId}");
             player.Game.Dispose();
         }
 
         [Fact]
-        public void BodyWithoutOpenIdAnswers200004()
+        public async Task BodyWithoutOpenIdAnswers200004()
         {
-            Assert.Equal(200004, (int)Post("/addPlayer", new { roomId = 10098, serverId = 3 })["Error"]);
-            Assert.Equal(200004, (int)Post("/like", new { roomId = 10098, serverId = 3, likes = 10 })["Error"]);
+            Assert.Equal(200004, (int)(await Post("/addPlayer", new { roomId = 10098, serverId = 3 }))["Error"]);
+            Assert.Equal(200004, (int)(await Post("/like", new { roomId = 10098, serverId = 3, likes = 10 }))["Error"]);
         }
     }
 }

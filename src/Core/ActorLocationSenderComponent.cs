@@ -20,6 +20,7 @@ namespace ET
     /// <summary>
     /// Sends to an entity by its id: the Location scene's LocationComponent gives the instance id.
     /// </summary>
+    [FriendOf(typeof(ActorLocationSender))]
     public static class ActorLocationSenderComponentSystem
     {
         public const long SenderTimeout = 60 * 1000;

@@ -184,6 +184,7 @@ namespace ET
         public MailboxType MailboxType;
     }
 
+    [FriendOf(typeof(MailBoxComponent))]
     public static class MailBoxComponentSystem
     {
         public class MailBoxComponentAwakeSystem : AwakeSystem<MailBoxComponent, MailboxType>

@@ -152,7 +152,6 @@ namespace ET.Server
         public List<RankInfo> InfoList { get; set; }
     }
 
-    [Message(10022)]
     public class PlayerBasic
     {
         public string id { get; set; }
@@ -162,7 +161,6 @@ namespace ET.Server
         public long exp { get; set; }
     }
 
-    [Message(10023)]
     public class Player
     {
         public string id { get; set; }
@@ -182,7 +180,6 @@ namespace ET.Server
         public int mapId { get; set; }
     }
 
-    [Message(10024)]
     public class RankInfo
     {
         public string Name { get; set; }

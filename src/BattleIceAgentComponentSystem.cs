@@ -57,12 +57,9 @@ namespace ET.Server
                         return 1;
                     }
 
+                    zoneManager = (ZoneManagerPrx)zoneManager.ice_invocationTimeout(15 * 1000);
                     BattleIceAgentComponent.Instance.IceZoneManager = zoneManager;
                     Log.Debug("got zoneManager.Proxy");
-
-                    // ice_invocationTimeout returns a new proxy and does not change zoneManager,
-                    // so calls below still use the proxy without this 15 second limit.
-                    zoneManager.ice_invocationTimeout(15 * 1000);
 
                     // 回调适配器
                     ObjectAdapter iceAdapter = Ice.Application.communicator().createObjectAdapter("");
@@ -107,10 +104,8 @@ namespace ET.Server
                     }
                     Log.Debug("got XmdsManager.Proxy");
 
+                    xmds = (XmdsManagerPrx)xmds.ice_invocationTimeout(15 * 1000);
                     BattleIceAgentComponent.Instance.IceXmdsManager = xmds;
-
-                    // Same as above: the returned proxy carrying the timeout is discarded.
-                    xmds.ice_invocationTimeout(15 * 1000);
                 }
                 catch (Ice.Exception ex)
                 {

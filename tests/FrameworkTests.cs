@@ -9,12 +9,26 @@ namespace Tests
     public class FrameworkTests
     {
         [Fact]
-        public void SessionThatStopsPingingIsDisconnected()
+        public void SessionIsKeptWhilePingingAndClosedAfterItStops()
         {
-            PlayerClient player = PlayerClient.LoginGame(PlayerClient.NewAccount());
-            player.Game.Call<G2C_Ping>(new C2G_Ping());
+            R2C_Login login = PlayerClient.RealmLogin(PlayerClient.NewAccount());
+            // The main thread is held while the client connects and sends, so its login is
+            // already waiting when the session is accepted.
+            Client game = ServerFixture.OnMain(() =>
+            {
+                Client client = new(ServerFixture.GamePort);
+                client.Send(new C2G_LoginGame { Token = login.Token, UserId = login.UserId });
+                return client;
+            });
+            Assert.Equal(0, game.Receive<G2C_LoginGame>().Error);
+            for (int i = 0; i < 8; i++)
+            {
+                game.Call<G2C_Ping>(new C2G_Ping());
+                System.Threading.Thread.Sleep(1000);
+            }
+            Assert.False(game.Closed);
 
-            ServerFixture.WaitUntil(() => player.Game.Closed, 12000);
+            ServerFixture.WaitUntil(() => game.Closed, 10000);
         }
 
         [Fact]

@@ -25,6 +25,10 @@ namespace ET
                 self.Socket = socket;
                 self.Inner = inner;
                 self.RemoteAddress = (IPEndPoint)socket.RemoteEndPoint;
+                if (!inner)
+                {
+                    self.AddComponent<SessionAcceptTimeoutComponent>();
+                }
                 self.Read().Coroutine();
             }
         }
@@ -168,11 +172,7 @@ namespace ET
                     socket.Close();
                     return;
                 }
-                Session session = self.AddChild<Session, Socket, bool>(socket, inner);
-                if (!inner)
-                {
-                    session.AddComponent<SessionAcceptTimeoutComponent>();
-                }
+                self.AddChild<Session, Socket, bool>(socket, inner);
             }
         }
 

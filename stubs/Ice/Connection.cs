@@ -120,7 +120,7 @@ namespace Ice
                 }
                 else
                 {
-                    Current current = new() { adapter = adapter, con = this, id = id, operation = (string)request["op"] };
+                    Current current = new() { con = this, operation = (string)request["op"] };
                     object result = servant.Dispatch(current.operation, (JArray)request["args"], current);
                     reply["result"] = result == null ? JValue.CreateNull() : JToken.FromObject(result);
                 }

@@ -12,9 +12,7 @@ namespace Ice
 
     public class Current
     {
-        public ObjectAdapter adapter;
         public Connection con;
-        public Identity id;
         public string operation;
     }
 
@@ -66,7 +64,8 @@ namespace Ice
         internal int port;
         internal Connection connection;
         internal Identity identity;
-        internal int timeout = 15000;
+        // No call limit unless ice_invocationTimeout gives one.
+        internal int timeout = System.Threading.Timeout.Infinite;
 
         public Identity ice_getIdentity() => identity;
 

@@ -149,7 +149,6 @@ namespace MongoServer
                 {
                     case "hello":
                     case "isMaster":
-                    case "ismaster":
                         return new BsonDocument
                         {
                             { "helloOk", true },
@@ -164,18 +163,10 @@ namespace MongoServer
                             { "maxWireVersion", 21 },
                             { "ok", 1 },
                         };
-                    case "buildInfo":
-                        return new BsonDocument { { "version", "7.0.0" }, { "versionArray", new BsonArray { 7, 0, 0, 0 } }, { "ok", 1 } };
                     case "find":
                         return Find(command);
-                    case "insert":
-                        return Insert(command);
                     case "update":
                         return Update(command);
-                    case "ping":
-                    case "endSessions":
-                    case "killCursors":
-                        return new BsonDocument("ok", 1);
                     default:
                         return Error(59, "CommandNotFound", $"no such command: '{name}'");
                 }
@@ -212,38 +203,6 @@ namespace MongoServer
             }
             var cursor = new BsonDocument { { "firstBatch", batch }, { "id", 0L }, { "ns", ns } };
             return new BsonDocument { { "cursor", cursor }, { "ok", 1 } };
-        }
-
-        private static BsonDocument Insert(BsonDocument command)
-        {
-            var writeErrors = new BsonArray();
-            int n = 0;
-            lock (collections)
-            {
-                List<BsonDocument> docs = Collection(Namespace(command));
-                BsonArray documents = command["documents"].AsBsonArray;
-                for (int i = 0; i < documents.Count; i++)
-                {
-                    BsonDocument doc = documents[i].AsBsonDocument;
-                    if (!doc.Contains("_id"))
-                    {
-                        doc.InsertAt(0, new BsonElement("_id", ObjectId.GenerateNewId()));
-                    }
-                    if (docs.Any(d => SameValue(d["_id"], doc["_id"])))
-                    {
-                        writeErrors.Add(new BsonDocument { { "index", i }, { "code", 11000 }, { "errmsg", $"E11000 duplicate key error _id: {doc["_id"]}" } });
-                        continue;
-                    }
-                    docs.Add(doc);
-                    n++;
-                }
-            }
-            var result = new BsonDocument { { "n", n }, { "ok", 1 } };
-            if (writeErrors.Count > 0)
-            {
-                result["writeErrors"] = writeErrors;
-            }
-            return result;
         }
 
         private static BsonDocument Update(BsonDocument command)

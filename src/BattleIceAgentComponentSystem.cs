@@ -36,7 +36,7 @@ namespace ET.Server
                 Log.Info("Ice component destroyed");
                 // Disposing the communicator releases waitForShutdown in IceApp.run, which lets
                 // the Ice thread return.
-                Ice.Application.communicator().Dispose();
+                Ice.Application.communicator()?.Dispose();
             }
         }
 
@@ -67,6 +67,7 @@ namespace ET.Server
                     // 创建一个ZoneManagerCallback实例，加入到适配器Adapter
                     ObjectPrx obj = iceAdapter.add(new ZoneManagerCallback(),
                         Ice.Application.communicator().stringToIdentity("bs-" + ConstGame.GameServerId));
+                    iceAdapter.activate();
 
                     // The battle server calls back over this same outgoing connection, so the
                     // adapter has no endpoints and must be attached here before setCallback.
@@ -113,9 +114,9 @@ namespace ET.Server
                     return 5;
                 }
 
-                // Added only after both proxies are stored, so FastStreamComponent never starts
-                // without them.
-                BattleIceAgentComponent.Instance.DomainScene().AddComponent<FastStreamComponent>();
+                // Added on the main thread only after both proxies are stored, so FastStreamComponent
+                // never starts without them.
+                ThreadSynchronizationContext.Instance.Post(() => BattleIceAgentComponent.Instance.DomainScene().AddComponent<FastStreamComponent>());
 
                 // 等待通信器关闭
                 Ice.Application.communicator().waitForShutdown();

@@ -42,9 +42,9 @@ namespace ET.Server
             {
                 var playerList = session.GetComponent<SessionPlayerComponent>().PlayerList;
                 if(playerList != null && playerList.Count > 0)
-                    playerInfo = playerList[0];
+                    request.PlayerId = playerList[0].Id;
             }
-            else
+            if(request.PlayerId > 0)
             {
                 var isExsit = session.GetComponent<SessionPlayerComponent>().IsExist(request.PlayerId);
                 if(!isExsit)
@@ -92,8 +92,8 @@ namespace ET.Server
 
 
             
-            // With no PlayerId this looks up id 0, so a new player is always created in that
-            // branch.
+            // With no PlayerId left (the session has no characters) this looks up id 0, so a new
+            // player is created.
             WNPlayer player =  scene.GetComponent<GamePlayerComponent>().Get(request.PlayerId);
             if(player != null)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
+using System.Security.Cryptography;
 
 namespace ET.Server
 {
@@ -25,7 +26,7 @@ namespace ET.Server
                 return;
             }
 
-            session.AddComponent<SessionLockComponent>();
+            using SessionLockComponent sessionLock = session.AddComponent<SessionLockComponent>();
 
             if (string.IsNullOrEmpty(request.Account) || string.IsNullOrEmpty(request.Password))
             {
@@ -48,7 +49,7 @@ namespace ET.Server
                     userInfo = new UserInfo();
                     userInfo.Id = IdGenerater.Instance.GenerateId();
                     userInfo.Account = request.Account.Trim();
-                    userInfo.Password = request.Password.Trim();
+                    userInfo.Password = PasswordHelper.Hash(request.Password.Trim());
                     userInfo.Channel = 0;
                     userInfo.SubChannel = 0;
                     userInfo.DeviceID = 0;
@@ -71,7 +72,7 @@ namespace ET.Server
                 return;
             }
 
-            if (!userInfo.Account.Equals(request.Account.Trim()) || !userInfo.Password.Equals(request.Password.Trim()))
+            if (!userInfo.Account.Equals(request.Account.Trim()) || !PasswordHelper.Verify(request.Password.Trim(), userInfo.Password))
             {
                 Log.Debug($"用户名或密码错误");
                 response.Error = 200009;
@@ -100,7 +101,7 @@ namespace ET.Server
 
             session.AddChild(userInfo);
 
-            string token = userInfo.Id.ToString().Trim();
+            string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
 
             var gameList = RealmGateAddressHelper.GetAllGame(session.DomainZone());
             if (gameList != null && gameList.Count > 0)

@@ -28,7 +28,6 @@ namespace ET.Server
             long roomId = Convert.ToInt64(parameter.SelectToken("roomId"));
             int serverId = Convert.ToInt32(parameter.SelectToken("serverId"));
             int likes = Convert.ToInt32(parameter.SelectToken("likes"));
-            likes = 30;
 
             Log.Debug($"body参数: openid={openId}, roomId={roomId}, serverId={serverId}, likes={likes}");
 

@@ -131,7 +131,7 @@ namespace ET.Server
             }
 
             if(map != null){
-                ChangeArea(player,new AreaData(10098,map.Id),false);
+                ChangeArea(player,new AreaData(map.MapId,map.Id),false);
             }
             return map;
         }

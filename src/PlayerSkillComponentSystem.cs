@@ -34,10 +34,13 @@ namespace ET.Server
                 self.Data = list[0];
             }
 
-            // A stored record with at least one skill is kept as is, and the battle server skill
-            // list is not rebuilt on that path.
+            // A stored record with at least one skill is kept as is; only the battle server skill
+            // list is built from it.
             if (self.Data?.Skills?.Count > 0)
+            {
+                self.Player.ToJson4BattleServerSkillInfos = self.ToJson4BattleServer();
                 return;
+            }
             
             // With no stored skills, the starting skills come from the character config for the
             // player's profession.

@@ -4,6 +4,7 @@ using Struct;
 namespace ET.Server
 {
     [FriendOf(typeof(SessionPlayerComponent))]
+    [FriendOf(typeof(Map))]
     public static class SessionPlayerComponentSystem
     {
         public class SessionPlayerComponentAwakeSystem: AwakeSystem<SessionPlayerComponent>
@@ -20,13 +21,14 @@ namespace ET.Server
         {
             /// <summary>
             /// Cleans up when the connection drops: clears ready, saves position history, leaves
-            /// and destroys the zone, unregisters the player and disposes it.
+            /// the zone and destroys it once empty, unregisters the player and disposes it.
             /// </summary>
             protected override void Destroy(SessionPlayerComponent self)
             {
                 // 如果该链接所绑的玩家在线并处于游戏状态
                 WNPlayer player = self.GetMyPlayer();
-                if (player == null)
+                // A player that another session of the account took over stays with that session.
+                if (player == null || player.Session != self.Parent)
                 {
                     return;
                 }
@@ -43,13 +45,13 @@ namespace ET.Server
                     map.PlayerLeaveRequest(player, false);
                     map.RemovePlayer(player, false);
 
-                    map.DomainScene().GetComponent<GamePlayerComponent>().Remove(player.GetId());
-                    // The zone is destroyed by Id on every disconnect, even if other players are
-                    // in it.
-                    map.GetZoneManager().destroyZoneRequest(map.Id.ToString());
+                    // The zone is destroyed by Id once no player is left in it.
+                    if (map.Players.Count == 0)
+                        map.GetZoneManager().destroyZoneRequest(map.Id.ToString());
                 }
 
                 // Also runs when the player has no map, so the entity never outlives its session.
+                self.DomainScene().GetComponent<GamePlayerComponent>().Remove(player.GetId());
                 player.Dispose();
             }
         }

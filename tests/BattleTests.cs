@@ -89,7 +89,8 @@ namespace Tests
         [Fact]
         public void GameOverMakesThePlayerLeaveAndTheZoneGo()
         {
-            PlayerClient player = PlayerClient.Bind(PlayerClient.NewAccount());
+            string account = PlayerClient.NewAccount();
+            PlayerClient player = PlayerClient.Bind(account);
             player.Game.Call<G2C_EnterMap>(new C2G_EnterMap { InstanceId = player.InstanceId });
 
             this.AreaEvent(player, new { eventName = "gameOver" });
@@ -99,6 +100,10 @@ namespace Tests
             Map map = player.Map;
             Assert.True(ServerFixture.OnMain(() => map.IsGameOver && map.Players.Count == 0));
             player.Game.Dispose();
+
+            PlayerClient again = PlayerClient.LoginGame(account);
+            Assert.Equal(0, again.Game.Call<G2C_BindPlayer>(new C2G_BindPlayer { UserId = again.Login.UserId, PlayerId = player.PlayerId }).Error);
+            again.Game.Dispose();
         }
 
         [Fact]
@@ -108,15 +113,15 @@ namespace Tests
             Map map = player.Map;
             using HttpClient http = new();
             await http.PostAsync($"http://127.0.0.1:{ServerFixture.HttpPort}/addPlayer", new StringContent("{\"openId\":\"v\",\"roomId\":10098,\"serverId\":3}"));
-            ServerFixture.WaitUntil(() => ServerFixture.OnMain(() => map.UnitObjIds.Count) == 4);
-            var (objId, template) = ServerFixture.OnMain(() => (map.UnitObjIds["200"], map.UnitPlayers["200"]));
+            ServerFixture.WaitUntil(() => ServerFixture.OnMain(() => map.UnitObjIds.Count) == 1);
+            var (objId, template) = ServerFixture.OnMain(() => (map.UnitObjIds["v"], map.UnitPlayers["v"]));
 
             this.AreaEvent(player, new { eventName = "unitDead", unitType = 0, unitTemplateId = template, objId });
 
             ServerFixture.WaitUntil(() => ServerFixture.OnMain(() => map.GetComponent<MapReliveTimeComponent>().ReliveDatas.Count) == 1);
-            ServerFixture.WaitUntil(() => ServerFixture.OnMain(() => map.UnitObjIds["200"]) != objId);
-            Assert.Equal(template, ServerFixture.OnMain(() => map.UnitPlayers["200"]));
-            Assert.Equal(5, this.server.CountBattleLog($"addUnits {player.InstanceId} "));
+            ServerFixture.WaitUntil(() => ServerFixture.OnMain(() => map.UnitObjIds["v"]) != objId);
+            Assert.Equal(template, ServerFixture.OnMain(() => map.UnitPlayers["v"]));
+            Assert.Equal(2, this.server.CountBattleLog($"addUnits {player.InstanceId} "));
             player.Game.Dispose();
         }
     }

@@ -1,3 +1,4 @@
+using ET;
 using ET.Server;
 using Xunit;
 
@@ -16,6 +17,8 @@ namespace Tests
             Assert.Equal(0, again.Error);
             Assert.Equal(first.UserId, again.UserId);
             Assert.Equal(200009, PlayerClient.RealmLogin(account, "wrong").Error);
+            UserInfo stored = ServerFixture.OnMainAsync(async () => (await DBManagerComponent.Instance.GetZoneDB(1).Query<UserInfo>(u => u.Account == account))[0]);
+            Assert.DoesNotContain("secret", stored.Password);
         }
 
         [Fact]

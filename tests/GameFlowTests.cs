@@ -1,3 +1,4 @@
+using ET;
 using ET.Server;
 using Xunit;
 
@@ -21,6 +22,7 @@ namespace Tests
             R2C_Login login = PlayerClient.RealmLogin(account);
             Assert.Equal(0, login.Error);
             Assert.False(string.IsNullOrEmpty(login.Token));
+            Assert.NotEqual(login.UserId.ToString(), login.Token);
             Assert.Equal(new[] { $"127.0.0.1:{ServerFixture.GamePort}" }, login.Address);
 
             using (Client stranger = new(ServerFixture.GamePort))
@@ -61,6 +63,31 @@ namespace Tests
             game.Dispose();
             this.server.WaitBattleLog($"playerLeaveRequest {playerId} {instanceId}");
             this.server.WaitBattleLog($"destroyZoneRequest {instanceId}");
+        }
+
+        [Fact]
+        public void BindWithoutACharacterIdTakesTheFirstCharacterOver()
+        {
+            string account = PlayerClient.NewAccount();
+            PlayerClient first = PlayerClient.Bind(account);
+            GamePlayerComponent players = ServerFixture.OnMain(() => ServerFixture.GetScene(SceneType.Game).GetComponent<GamePlayerComponent>());
+            long second = long.Parse(first.Game.Call<G2C_CreatePlayer>(new C2G_CreatePlayer { Name = "second", Sex = 1, Pro = 1 }).Player.id);
+            Assert.Equal(0, first.Game.Call<G2C_BindPlayer>(new C2G_BindPlayer { UserId = first.Login.UserId, PlayerId = second }).Error);
+
+            G2C_BindPlayer bound = first.Game.Call<G2C_BindPlayer>(new C2G_BindPlayer { UserId = first.Login.UserId });
+            Assert.Equal(first.PlayerId.ToString(), bound.Player.id);
+            Assert.Null(ServerFixture.OnMain(() => players.Get(second)));
+
+            WNPlayer online = ServerFixture.OnMain(() => players.Get(first.PlayerId));
+            Session firstSession = ServerFixture.OnMain(() => online.Session);
+            PlayerClient again = PlayerClient.LoginGame(account);
+            Assert.Equal(0, again.Game.Call<G2C_BindPlayer>(new C2G_BindPlayer { UserId = again.Login.UserId }).Error);
+            Assert.Same(online, ServerFixture.OnMain(() => players.Get(first.PlayerId)));
+
+            first.Game.Dispose();
+            ServerFixture.WaitUntil(() => ServerFixture.OnMain(() => firstSession.IsDisposed));
+            Assert.False(ServerFixture.OnMain(() => online.IsDisposed));
+            again.Game.Dispose();
         }
     }
 }

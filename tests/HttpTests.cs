@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -53,21 +52,19 @@ namespace Tests
         }
 
         [Fact]
-        public async Task AddPlayerSpawnsFourViewerUnitsAndLikeLevelsOneUp()
+        public async Task AddPlayerSpawnsTheViewersUnitAndLikeLevelsItOneUp()
         {
             PlayerClient player = PlayerClient.Bind(PlayerClient.NewAccount());
             Map map = player.Map;
 
             Assert.Equal(0, (int)(await Post("/addPlayer", new { openId = "viewer", roomId = 10098, serverId = 3 }))["Error"]);
-            ServerFixture.WaitUntil(() => ServerFixture.OnMain(() => map.UnitObjIds.Count) == 4);
-            var templates = ServerFixture.OnMain(() => map.UnitPlayers.ToDictionary(p => p.Key, p => p.Value));
-            Assert.Equal(new[] { "100", "200", "300", "400" }, templates.Keys.OrderBy(k => k));
-            Assert.All(templates.Values, t => Assert.Contains(t, new[] { 101, 111, 121, 131 }));
-            Assert.Equal(4, this.server.CountBattleLog($"addUnits {player.InstanceId} "));
-            int objId = ServerFixture.OnMain(() => map.UnitObjIds["100"]);
+            ServerFixture.WaitUntil(() => ServerFixture.OnMain(() => map.UnitObjIds.Count) == 1);
+            var (objId, template) = ServerFixture.OnMain(() => (map.UnitObjIds["viewer"], map.UnitPlayers["viewer"]));
+            Assert.Contains(template, new[] { 101, 111, 121, 131 });
+            Assert.Equal(1, this.server.CountBattleLog($"addUnits {player.InstanceId} "));
 
-            Assert.Equal(0, (int)(await Post("/like", new { openId = "100", roomId = 10098, serverId = 3, likes = 10 }))["Error"]);
-            ServerFixture.WaitUntil(() => ServerFixture.OnMain(() => map.GetUnitTemplateId("100")) == templates["100"] + 2);
+            Assert.Equal(0, (int)(await Post("/like", new { openId = "viewer", roomId = 10098, serverId = 3, likes = 10 }))["Error"]);
+            ServerFixture.WaitUntil(() => ServerFixture.OnMain(() => map.GetUnitTemplateId("viewer")) == template + 1);
             this.server.WaitBattleLog($"removePointUnit {player.InstanceId} {objId}");
             player.Game.Dispose();
         }

@@ -123,6 +123,7 @@ namespace Ice
         internal TcpListener listener;
         private readonly Communicator communicator;
         private readonly ConcurrentDictionary<string, Object> servants = new();
+        private readonly ManualResetEventSlim active = new();
 
         internal ObjectAdapter(Communicator communicator)
         {
@@ -135,9 +136,10 @@ namespace Ice
             return new ObjectPrx { communicator = communicator, identity = id, host = host, port = port };
         }
 
-        // Starts accepting connections when the adapter has an endpoint.
+        // Starts dispatching calls, and accepting connections when the adapter has an endpoint.
         public void activate()
         {
+            active.Set();
             if (host == null)
             {
                 return;
@@ -160,6 +162,11 @@ namespace Ice
             }) { IsBackground = true }.Start();
         }
 
-        internal Object Find(string name) => servants.GetValueOrDefault(name);
+        // Until activate, the adapter holds each call here.
+        internal Object Find(string name)
+        {
+            active.Wait();
+            return servants.GetValueOrDefault(name);
+        }
     }
 }

@@ -25,13 +25,13 @@ namespace ET.Server
 
             Scene scene = session.DomainScene();
 
-            long _id = IdGenerater.Instance.GenerateUnitId(scene.DomainZone());
+            long playerId = IdGenerater.Instance.GenerateUnitId(scene.DomainZone());
             // Default character used only when no PlayerId is given and the session has no
             // characters.
             PlayerInfo playerInfo = new PlayerInfo();
-            playerInfo.Id = _id;
+            playerInfo.Id = playerId;
             playerInfo.UserId = session.GetComponent<SessionPlayerComponent>().UserId;
-            playerInfo.Name = "主播-" + _id;
+            playerInfo.Name = "主播-" + playerId;
             playerInfo.Sex = 0;
             playerInfo.Pro = 1;
             playerInfo.Level = 1;
@@ -46,8 +46,8 @@ namespace ET.Server
             }
             if(request.PlayerId > 0)
             {
-                var isExsit = session.GetComponent<SessionPlayerComponent>().IsExist(request.PlayerId);
-                if(!isExsit)
+                var isExist = session.GetComponent<SessionPlayerComponent>().IsExist(request.PlayerId);
+                if(!isExist)
                 {
                     Log.Debug($"选角出错,没有选择的角色");
                     response.Error = 200017;
@@ -101,7 +101,7 @@ namespace ET.Server
             }
             else
             {
-                player = await PlayerFactory.CreatPlayer(session, playerInfo);
+                player = await PlayerFactory.CreatePlayer(session, playerInfo);
             }
 
             // With no PlayerId the bound id is the created player's id, so later lookups by

@@ -59,13 +59,13 @@ namespace ET.Server
             }
 
             Scene scene = session.DomainScene();
-            long _id = IdGenerater.Instance.GenerateUnitId(scene.DomainZone());
+            long playerId = IdGenerater.Instance.GenerateUnitId(scene.DomainZone());
             PlayerInfo playerInfo;
             // The lock key comes from a freshly generated id, so two requests never share it.
-            using(await CoroutineLockComponent.Instance.Wait(9, _id.ToString().Trim().GetHashCode()))
+            using(await CoroutineLockComponent.Instance.Wait(9, playerId.ToString().Trim().GetHashCode()))
             {
                 playerInfo = new PlayerInfo();
-                playerInfo.Id = _id;
+                playerInfo.Id = playerId;
                 playerInfo.UserId = session.GetComponent<SessionPlayerComponent>().UserId;
                 playerInfo.Name = request.Name;
                 playerInfo.Sex = request.Sex;
@@ -77,7 +77,7 @@ namespace ET.Server
                 await DBManagerComponent.Instance.GetZoneDB(session.DomainZone()).Save<PlayerInfo>(playerInfo);
             }
 
-            WNPlayer player = await PlayerFactory.CreatPlayer(session, playerInfo);
+            WNPlayer player = await PlayerFactory.CreatePlayer(session, playerInfo);
 
             session.GetComponent<SessionPlayerComponent>().Add(playerInfo);
             Log.Info($"创建角色, playerId={playerInfo.Id}, name={playerInfo.Name}, userId={playerInfo.UserId}");

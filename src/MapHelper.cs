@@ -166,19 +166,19 @@ namespace ET.Server
 
             // The id is generated locally and sent to the battle server, so the local map and the
             // remote zone share it.
-            long scenceId = IdGenerater.Instance.GenerateInstanceId();      
-            Log.Info($"createArea instanceId:{scenceId}, templateId:{mapProp.TemplateID}, bs:{PlayerSystem.GetZoneManager(player)}");
-            int resCode = PlayerSystem.GetZoneManager(player).createZoneRequest(PlayerSystem.GetId(player).ToString(),"bs-"+ConstGame.GameServerId,mapProp.TemplateID,scenceId.ToString(),forceCreate,createData);     
+            long instanceId = IdGenerater.Instance.GenerateInstanceId();      
+            Log.Info($"createArea instanceId:{instanceId}, templateId:{mapProp.TemplateID}, bs:{PlayerSystem.GetZoneManager(player)}");
+            int resCode = PlayerSystem.GetZoneManager(player).createZoneRequest(PlayerSystem.GetId(player).ToString(),"bs-"+ConstGame.GameServerId,mapProp.TemplateID,instanceId.ToString(),forceCreate,createData);     
             // The local map is created only after the battle server accepts. On failure nothing is
             // added locally.
             if (resCode == ErrorCode.ERR_Success)
             {
                 // These keys are added after createData was serialised, so they reach the local
                 // map but not the battle server.
-                areaProp.Add("instanceId",scenceId);
+                areaProp.Add("instanceId",instanceId);
                 areaProp.Add("areaId",areaId);
 
-                Map map = CreaLocalMap(player,mapProp,areaProp,scenceId,areaId,"bs-"+ConstGame.GameServerId.ToString());
+                Map map = CreateLocalMap(player,mapProp,areaProp,instanceId,areaId,"bs-"+ConstGame.GameServerId.ToString());
                 return map;
             }
                 
@@ -186,7 +186,7 @@ namespace ET.Server
             return null;
         }
 
-        public  static Map CreaLocalMap(WNPlayer player,MapConfig prop,JObject data,long instanceId,int mapId,string bsServerId)
+        public  static Map CreateLocalMap(WNPlayer player,MapConfig prop,JObject data,long instanceId,int mapId,string bsServerId)
         {
             var domainScene = player.DomainScene();
             // The map's entity id is the instance id sent to createZoneRequest.

@@ -8,7 +8,7 @@ namespace ET.Server
 		/// Components are added and initialised in order, each awaited before the next. While they
 		/// load, the player is already a child of GamePlayerComponent.
 		/// </summary>
-		public static async ETTask<WNPlayer> CreatPlayer(Session session, PlayerInfo playerInfo)
+		public static async ETTask<WNPlayer> CreatePlayer(Session session, PlayerInfo playerInfo)
 		{
 			//playerInfo.Id为logicserver的playerServerActorId
 			WNPlayer player = session.DomainScene().GetComponent<GamePlayerComponent>().AddChild<WNPlayer, Session, PlayerInfo>(session,playerInfo);

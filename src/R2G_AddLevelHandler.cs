@@ -27,23 +27,23 @@ namespace ET.Server
             int initialLevel = 1;
             int maxLevel = 3;
 
-            int totelLikes = 0; // 总点赞数
+            int totalLikes = 0; // 总点赞数
             int likes;
             // Likes are cumulative per OpenId for the life of the map.
             if(map.UnitPlayerLikes.TryGetValue(request.OpenId, out likes))
             {
-                totelLikes = likes + request.Likes;
-                map.UnitPlayerLikes[request.OpenId] = totelLikes;
+                totalLikes = likes + request.Likes;
+                map.UnitPlayerLikes[request.OpenId] = totalLikes;
             }
             else
             {
-                totelLikes = request.Likes;
-                map.UnitPlayerLikes.Add(request.OpenId, totelLikes);
+                totalLikes = request.Likes;
+                map.UnitPlayerLikes.Add(request.OpenId, totalLikes);
             }
             int curLevel = initialLevel;
             // Every 10 likes is one level, from 1 up to 3. For example, 25 likes gives 2 levels
             // up, which is level 3; 5 likes stays at level 1.
-            int levelUpCount = totelLikes / 10;
+            int levelUpCount = totalLikes / 10;
             for(int i=0;i<levelUpCount;i++)
             {
                 if(++curLevel > maxLevel)

@@ -40,7 +40,7 @@ namespace ET.Server
 
             Struct.MonsterUnit unit = new Struct.MonsterUnit();
             unit.id = request.UnitId;
-            unit.force = (int)request.Force;
+            unit.force = request.Force;
 
             // 传送点Flag
             if(!string.IsNullOrEmpty(request.Flag))

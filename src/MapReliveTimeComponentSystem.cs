@@ -44,7 +44,7 @@ namespace ET.Server
                     _rebornUnit.autoGuard = true;
                 
                     // GetResult blocks this frame until the map returns the new unit id.
-                    int _unitId = (int)MapSystem.AddUnits(_data.Map, _rebornUnit, true).GetResult(); //添加玩家单位（复活）
+                    int _unitId = MapSystem.AddUnits(_data.Map, _rebornUnit, true).GetResult(); //添加玩家单位（复活）
 
                     MapSystem.AddUnitObjId(_data.Map, _data.OpenId, _unitId);
 

@@ -20,7 +20,7 @@ namespace ET.Server
 			player.AddComponent<PlayerDataComponent,PlayerInfo,WNPlayer>(playerInfo,player);
 			await PlayerTempDataComponentSystem.Init(player.AddComponent<PlayerTempDataComponent, WNPlayer>(player));
 			await PlayerSkillComponentSystem.Init(player.AddComponent<PlayerSkillComponent, WNPlayer>(player));
-			await PlayerMoneyComponentSystem.Init(player.AddComponent<ET.Server.PlayerMoneyComponent, WNPlayer>(player));
+			await PlayerMoneyComponentSystem.Init(player.AddComponent<PlayerMoneyComponent, WNPlayer>(player));
 			return player;
 		}
 	}

@@ -38,7 +38,7 @@ namespace ET.Server
                     //添加玩家单位
                     Struct.MonsterUnit _rebornUnit = new();
                     _rebornUnit.id = _data.ID;
-                    _rebornUnit.force = 1; //玩家的势力类型必须为1，这样才能被玩家搜索到
+                    _rebornUnit.force = (int)EForce.Friendly; //玩家的势力类型必须为1，这样才能被玩家搜索到
                     _rebornUnit.x = _data.x;
                     _rebornUnit.y = _data.y;
                     _rebornUnit.autoGuard = true;

@@ -98,20 +98,20 @@ namespace ET.Server
         }
 
         /// <summary>
-        /// Born type 0 restores the history position and 2 uses the born position; any other value
-        /// leaves the current map data unchanged.
+        /// Born type Login restores the history position and ChangeArea uses the born position; any
+        /// other value leaves the current map data unchanged.
         /// </summary>
         public static void InitBornData(this WNPlayer self)
         {
             switch (self.BornType)
             {
-                case 0:
+                case (int)BornType.Login:
                     self.GetComponent<PlayerTempDataComponent>().MapData.mapId = self.GetComponent<PlayerTempDataComponent>().MapData.historyMapId;
                     self.GetComponent<PlayerTempDataComponent>().MapData.mapInstanceId = self.GetComponent<PlayerTempDataComponent>().MapData.historyMapInstanceId;
                     self.GetComponent<PlayerTempDataComponent>().MapData.x = self.GetComponent<PlayerTempDataComponent>().MapData.historyX;
                     self.GetComponent<PlayerTempDataComponent>().MapData.y = self.GetComponent<PlayerTempDataComponent>().MapData.historyY;
                     break;
-                case 2:
+                case (int)BornType.ChangeArea:
                     self.GetComponent<PlayerTempDataComponent>().MapData.mapId = self.GetComponent<PlayerTempDataComponent>().MapData.bornMapId;
                     self.GetComponent<PlayerTempDataComponent>().MapData.mapInstanceId = self.GetComponent<PlayerTempDataComponent>().MapData.bornMapInstanceId;
                     self.GetComponent<PlayerTempDataComponent>().MapData.x = self.GetComponent<PlayerTempDataComponent>().MapData.bornX;

@@ -23,7 +23,7 @@ namespace ET.Server
             string[] pos = map.GetCurXY().Split(";");
             Struct.MonsterUnit unit = new Struct.MonsterUnit();
             unit.id = templateId;
-            unit.force = 1;
+            unit.force = (int)EForce.Friendly;
             unit.x = int.Parse(pos[0]);
             unit.y = int.Parse(pos[1]);
             unit.autoGuard = true;
